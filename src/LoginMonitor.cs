@@ -498,7 +498,7 @@ class LoginMonitor
         string lastStamp;
         {
             var zeitstempel_generiert = DateTime.Now;
-            lastStamp = zeitstempel_generiert.ToString("ss");
+            lastStamp = zeitstempel_generiert.ToString("HH");
         }
         while (true)
         {
@@ -515,7 +515,7 @@ class LoginMonitor
             // Einträge bei neuem Zeitabschnitt verwerfen
             {
                 var zeitstempel_jetzt = DateTime.Now;
-                var zeitstempel = zeitstempel_jetzt.ToString("ss");
+                var zeitstempel = zeitstempel_jetzt.ToString("HH");
                 if (lastStamp != zeitstempel)
                 {
                     this.log.Info("# Neue Stunde: " + zeitstempel);
