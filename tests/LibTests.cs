@@ -33,6 +33,7 @@ public class LibTests
         try
         {
             Lib.SockPrintLine("127.0.0.1", port, "hallo", 2000);
+            Assert.True(listener.Server.Poll(5000000, SelectMode.SelectRead));
             using (TcpClient client = listener.AcceptTcpClient())
             using (StreamReader reader = new StreamReader(client.GetStream()))
             {

@@ -102,12 +102,21 @@ public class LoginMonitorJobTests : IDisposable
         info.EnvironmentVariables["MONO_EVENTLOG_TYPE"] = "local:" + Path.Combine(folder, "eventlog");
         Process process = Process.Start(info);
         processes.Add(process);
-        DataReceivedEventHandler collect = (sender, e) => { lock (output) { output.AppendLine(e.Data); } };
-        process.OutputDataReceived += collect;
-        process.ErrorDataReceived += collect;
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
+        Collect(process.StandardOutput);
+        Collect(process.StandardError);
         return process;
+    }
+
+    // Own threads rather than BeginOutputReadLine, whose reads under Mono hold pool threads.
+    private void Collect(StreamReader reader)
+    {
+        new Thread(() =>
+        {
+            for (string line; (line = reader.ReadLine()) != null; )
+            {
+                lock (output) { output.AppendLine(line); }
+            }
+        }) { IsBackground = true }.Start();
     }
 
     private Process StartMonitor(string folder)
