@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using NordazaLib;
@@ -65,14 +64,6 @@ public class LoginMonitorJobTests : IDisposable
             dir = Path.GetDirectoryName(dir);
         }
         return Path.Combine(dir, "stubs");
-    }
-
-    private static string Hash(string text)
-    {
-        using (MD5 md5 = MD5.Create())
-        {
-            return string.Concat(md5.ComputeHash(Encoding.UTF8.GetBytes(text)).Select(b => b.ToString("x2")));
-        }
     }
 
     private string NewFolder(string servers = "127.0.0.1", bool refreshSession = false)
@@ -180,7 +171,7 @@ public class LoginMonitorJobTests : IDisposable
     public void ClientsFromIpconfigAreSent()
     {
         string address = File.ReadAllText(Directory.GetDirectories("/sys/class/net").First() + "/address").Trim();
-        string expected = Hash(address.Replace(':', '-')) + "SHARED_SECRET_PLACEHOLDER";
+        string expected = Lib.MD5Hash(address.Replace(':', '-')) + "SHARED_SECRET_PLACEHOLDER";
         StartMonitor(NewFolder());
         WaitFor(() => Received("(nx) 0x01Physische Adresse").Any(line => line.EndsWith(expected)), 10);
         Assert.Contains(Received("(nx) 0x01Physische Adresse"), line => line.EndsWith(expected));
