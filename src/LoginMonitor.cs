@@ -331,12 +331,9 @@ class LoginMonitor
                 if (!Lib.IsValidIPv4(client))
                 {
                     log.InfoFormat("# Konnte Computernamen (C) nicht auflösen: {0} - Eintrag wird ignoriert.", client);
-                    if (client.EndsWith("$"))
-                    {
-                        continue;
-                    }
+                    continue;
                 }
-                if (user.ToLower() == "administ")
+                if (user.ToLower() == "administrator")
                 {
                     // Informationsausgabe
                     log.InfoFormat(@"# IP-Adresse verwendet den lokalen Account ""Administrators"" - diese wird ignoriert.", client);
@@ -576,13 +573,12 @@ class LoginMonitor
             // Ereignisinformationen in dictionary-Datenstruktur konvertieren
             StringDictionary fields = this.ParseMessage(entry.Message);
             // StringDictionary returns null for a missing key, so a message without these German
-            // field labels makes user.EndsWith throw. Only messages whose labels match these names
-            // are handled.
+            // field labels is skipped. Only messages whose labels match these names are handled.
             string user = fields["Kontoname"];
             string address = fields["Quellnetzwerkadresse"];
 
             // Computer-Accounts ignorieren
-            if (user.EndsWith("$"))
+            if (user == null || user.EndsWith("$"))
             {
                 break;
             }
@@ -597,7 +593,7 @@ class LoginMonitor
             if (config.excludeAdmin)
             {
                 // Lokalen Administrator-Account überspringen
-                if (user == "Administrators")
+                if (user == "Administrator")
                 {
                     log.Info("# Event: IP-Adresse verwendet den lokalen Account \"Administrators\" - diese wird ignoriert.");
                     return;

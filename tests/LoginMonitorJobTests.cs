@@ -159,7 +159,7 @@ public class LoginMonitorJobTests : IDisposable
         Logon(folder, "Alice", "127.0.0.5");
         Logon(folder, "PC01$", "127.0.0.6");
         Logon(folder, "Bob", "-");
-        Logon(folder, "Administrators", "127.0.0.7");
+        Logon(folder, "Administrator", "127.0.0.7");
         Logon(folder, "Alice", "127.0.0.5");
         WaitFor(() => Output.Contains("Anmeldungseintrag für Benutzer Alice ist bereits vorhanden"), 10);
         Thread.Sleep(1000);
@@ -168,13 +168,13 @@ public class LoginMonitorJobTests : IDisposable
     }
 
     [Fact]
-    public void ClientsFromIpconfigAreSent()
+    public void ClientsFromIpconfigThatAreNoAddressesAreIgnored()
     {
-        string address = File.ReadAllText(Directory.GetDirectories("/sys/class/net").First() + "/address").Trim();
-        string expected = Lib.MD5Hash(address.Replace(':', '-')) + "SHARED_SECRET_PLACEHOLDER";
         StartMonitor(NewFolder());
-        WaitFor(() => Received("(nx) 0x01Physische Adresse").Any(line => line.EndsWith(expected)), 10);
-        Assert.Contains(Received("(nx) 0x01Physische Adresse"), line => line.EndsWith(expected));
+        WaitFor(() => Output.Contains("- Eintrag wird ignoriert."), 10);
+        Thread.Sleep(1000);
+        Assert.Contains("# Konnte Computernamen (C) nicht auflösen: Physische Adresse", Output);
+        Assert.Empty(Received("(nx) 0x01Physische Adresse"));
     }
 
     [Fact]
