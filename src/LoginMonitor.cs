@@ -194,8 +194,9 @@ class LoginMonitor
         foreach (string rawLine in message.Split('\n'))
         {
             string line = rawLine.Trim();
-            // Lines without ": " are skipped, so headings and blank lines never become keys.
-            if (line.Contains(": "))
+            // Lines without a colon followed by a space or tab are skipped, so headings and blank
+            // lines never become keys.
+            if (Regex.IsMatch(line, @":\s"))
             {
                 string[] parts = line.Split(':');
                 // StringDictionary stores keys in lower case, so lookups ignore case. Only the

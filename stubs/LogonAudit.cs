@@ -19,9 +19,10 @@ static class LogonAudit
         {
             EventLog.CreateEventSource(Source, "Security");
         }
-        string message = "Ein Konto wurde erfolgreich angemeldet.\n"
-            + "Kontoname: " + args[0] + "\n"
-            + "Quellnetzwerkadresse: " + args[1];
+        // Laid out as Windows writes it: headings, then indented labels with tabs before the values.
+        string message = "Ein Konto wurde erfolgreich angemeldet.\r\n\r\nNeue Anmeldung:\r\n"
+            + "\tKontoname:\t\t" + args[0] + "\r\n\r\nNetzwerkinformationen:\r\n"
+            + "\tQuellnetzwerkadresse:\t" + args[1];
         EventLog.WriteEntry(Source, message, EventLogEntryType.SuccessAudit, 4624);
         return 0;
     }
