@@ -90,16 +90,9 @@ class LoginMonitor
     /// <returns>Eintrag existiert</returns>
     private bool IsKnown(string ip, string user)
     {
-        object lockObject = syncRoot;
-        System.Threading.Monitor.Enter(lockObject);
-        try
+        lock (syncRoot)
         {
             return loginStamps.ContainsKey(this.CreateKey(ip, user));
-        }
-        finally
-        {
-            if (lockObject != null)
-                System.Threading.Monitor.Exit(lockObject);
         }
     }
 
@@ -111,17 +104,10 @@ class LoginMonitor
     /// <param name="user">Benutzername</param>
     private void Remember(string ip, string user)
     {
-        object lockObject = syncRoot;
-        System.Threading.Monitor.Enter(lockObject);
-        try
+        lock (syncRoot)
         {
             this.loginStamps[this.CreateKey(ip, user)] = true;
             this.clients[ip] = user;
-        }
-        finally
-        {
-            if (lockObject != null)
-                System.Threading.Monitor.Exit(lockObject);
         }
     }
 
@@ -364,19 +350,12 @@ class LoginMonitor
         // Returns the keys copied under the lock, so callers never enumerate loginStamps directly.
         List<string> result = new List<string>();
         // Sperrt den Hashtabellen-Zugriff
-        object lockObject = syncRoot;
-        System.Threading.Monitor.Enter(lockObject);
-        try
+        lock (syncRoot)
         {
             foreach (string stamp in loginStamps.Keys)
             {
                 result.Add(stamp);
             }
-        }
-        finally
-        {
-            if (lockObject != null)
-                System.Threading.Monitor.Exit(lockObject);
         }
         return result;
     }
@@ -387,19 +366,12 @@ class LoginMonitor
         // clients.
         Dictionary<string, string> result = new Dictionary<string, string>();
         // Sperrt den Hashtabellen-Zugriff
-        object lockObject = syncRoot;
-        System.Threading.Monitor.Enter(lockObject);
-        try
+        lock (syncRoot)
         {
             foreach (KeyValuePair<string, string> entry in clients)
             {
                 result[entry.Key] = entry.Value;
             }
-        }
-        finally
-        {
-            if (lockObject != null)
-                System.Threading.Monitor.Exit(lockObject);
         }
         return result;
     }
