@@ -49,7 +49,7 @@ class LoginMonitor
         try
         {
             // Startet den Listener auf localhost:{MY_PORT}
-            TcpListener listener = new System.Net.Sockets.TcpListener(IPAddress.Loopback, Global.MY_PORT);
+            TcpListener listener = new TcpListener(IPAddress.Loopback, Global.MY_PORT);
             listener.Start();
             while (true)
             {
@@ -131,7 +131,7 @@ class LoginMonitor
             // Infoausgabe zum Debuggen
             log.Debug("# Nachricht: " + message);
             // Schreibt Nachricht an den aktuellen Radius-Server
-            Lib.SockPrintLine(server, NordazaLib.Global.LOGIN_PORT, message, 2000);
+            Lib.SockPrintLine(server, Global.LOGIN_PORT, message, 2000);
         }
     }
 
@@ -200,13 +200,13 @@ class LoginMonitor
         try
         {
             // The watcher is not stored. The loop below only keeps this thread from ending.
-            new LoginMonitor.EventLogWatcher(@"Security", this.OnEventLogEntry);
+            new EventLogWatcher(@"Security", this.OnEventLogEntry);
         }
         catch (Exception ex)
         {
             // Fehler beim Anlegen des Eventhandlers
             this.log.Error(@"!############# Watcher-Thread crashed: " + ex.Message);
-            System.Environment.Exit(-1);
+            Environment.Exit(-1);
         }
         // Endlosschleife
         while (true)
@@ -224,7 +224,7 @@ class LoginMonitor
         // StringBuilder zum Zusammensetzen der Ausgaben
         StringBuilder output = new StringBuilder();
         // Startet die IPCONFIG Windows-Anwendung im Hintergrund
-        using (Process process = new System.Diagnostics.Process())
+        using (Process process = new Process())
         {
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
@@ -382,7 +382,7 @@ class LoginMonitor
         {
             // The first refresh comes only after a full minute. Each pass resends every remembered
             // client whether or not its minute key is still present.
-            System.Threading.Thread.Sleep(60000);
+            Thread.Sleep(60000);
             // A snapshot is used, so the network sends run without holding the lock.
             foreach (var entry in this.GetClients())
             {
@@ -390,7 +390,7 @@ class LoginMonitor
                 var user = entry.Value;
                 log.DebugFormat("# Aktualisiere Sessioninformationen für Client {0}: {1}", ip, user);
                 SendLogin(ip, user);
-                System.Threading.Thread.Sleep(10);
+                Thread.Sleep(10);
             }
         }
     }
@@ -404,7 +404,7 @@ class LoginMonitor
         // The limit is ten days back from now, written as yyyyMMdd to match the file suffix.
         var zeitstempel_maximum = zeitstempel_jetzt.AddDays(-10);
         string limit = zeitstempel_maximum.ToString("yyyyMMdd");
-        string[] files = Directory.GetFiles(NordazaLib.NxPath.LOG_PATH);
+        string[] files = Directory.GetFiles(NxPath.LOG_PATH);
         foreach (string file in files)
         {
             // Names without a dot carry no date suffix and are never deleted.
@@ -415,7 +415,7 @@ class LoginMonitor
             // Only the text left after removing "<LOG_FILENAME>." is compared. A yyyyMMdd suffix
             // sorts as text in date order, so a day older than the limit compares lower and is
             // deleted.
-            if (file.Replace(NordazaLib.NxPath.LOG_FILENAME + ".", "").CompareTo(limit) < 0)
+            if (file.Replace(NxPath.LOG_FILENAME + ".", "").CompareTo(limit) < 0)
             {
                 this.log.InfoFormat("# Achtung, lösche Logdatei {0}", file);
                 File.Delete(file);
@@ -432,17 +432,17 @@ class LoginMonitor
             Environment.Exit(-1);
         }
         Console.WriteLine("#");
-        Console.WriteLine(NordazaLib.Global.NAME_VERSION);
-        Console.WriteLine("# von " + NordazaLib.Global.NX_COMPANY);
-        Console.WriteLine("# Web: " + NordazaLib.Global.NX_HOMEPAGE);
-        Console.WriteLine("# Kontakt: " + NordazaLib.Global.NX_EMAIL);
+        Console.WriteLine(Global.NAME_VERSION);
+        Console.WriteLine("# von " + Global.NX_COMPANY);
+        Console.WriteLine("# Web: " + Global.NX_HOMEPAGE);
+        Console.WriteLine("# Kontakt: " + Global.NX_EMAIL);
         Console.WriteLine("#");
-        this.log.InfoFormat("# Version: {0}", NordazaLib.Global.NAME_VERSION);
+        this.log.InfoFormat("# Version: {0}", Global.NAME_VERSION);
         // Prüfe ob die Stoppdatei vom Vorgänger noch existiert
-        if (File.Exists(NordazaLib.NxPath.STOP_FILE))
+        if (File.Exists(NxPath.STOP_FILE))
         {
             this.log.Info("# Stoppdatei gefunden (Programmende kam nicht vom Dienst) - lösche Datei");
-            File.Delete(NordazaLib.NxPath.STOP_FILE);
+            File.Delete(NxPath.STOP_FILE);
         }
         // Alte Logdateien löschen
         this.DeleteOldLogs();
@@ -450,7 +450,7 @@ class LoginMonitor
         this.log.Info(this.config.ToString());
         // Startet den Listener
         new Thread(RunListener).Start();
-        this.log.InfoFormat("# Malepstad-Listener gestartet (Port: {0})", NordazaLib.Global.MY_PORT);
+        this.log.InfoFormat("# Malepstad-Listener gestartet (Port: {0})", Global.MY_PORT);
         // Startet den Watcher-Thread
         new Thread(WatchEventLog).Start();
         this.log.Info("# Watcher-Thread gestartet");
@@ -460,7 +460,7 @@ class LoginMonitor
         // Sessionrefresh-Thread starten, wenn konfiguriert
         if (this.config.refreshSession)
         {
-            new Thread(new ThreadStart(this.RefreshSessions)).Start();
+            new Thread(RefreshSessions).Start();
             this.log.Info("# Refresh-Thread gestartet.");
         }
         // Endlosschleife
@@ -472,12 +472,12 @@ class LoginMonitor
         }
         while (true)
         {
-            System.Threading.Thread.Sleep(1000);
+            Thread.Sleep(1000);
             // Prüfen ob eine Stoppdatei existiert
-            if (File.Exists(NordazaLib.NxPath.STOP_FILE))
+            if (File.Exists(NxPath.STOP_FILE))
             {
                 this.log.Info("# Stoppdatei gefunden - dieses Programm beendet sich.");
-                File.Delete(NordazaLib.NxPath.STOP_FILE);
+                File.Delete(NxPath.STOP_FILE);
                 // The process exits with -1 here as well, so the exit code does not tell a
                 // requested stop apart from a failure.
                 Environment.Exit(-1);
