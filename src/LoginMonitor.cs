@@ -145,8 +145,7 @@ class LoginMonitor
     /// <returns>Eintrag war neu</returns>
     private bool HandleLogin(string ip, string user)
     {
-        bool known = IsKnown(ip, user);
-        if (known)
+        if (IsKnown(ip, user))
         {
             log.DebugFormat(@"Anmeldungseintrag für Benutzer {0} ist bereits vorhanden", user);
             return false;
@@ -400,10 +399,8 @@ class LoginMonitor
     /// </summary>
     private void DeleteOldLogs()
     {
-        var zeitstempel_jetzt = DateTime.Now;
         // The limit is ten days back from now, written as yyyyMMdd to match the file suffix.
-        var zeitstempel_maximum = zeitstempel_jetzt.AddDays(-10);
-        string limit = zeitstempel_maximum.ToString("yyyyMMdd");
+        string limit = DateTime.Now.AddDays(-10).ToString("yyyyMMdd");
         string[] files = Directory.GetFiles(NxPath.LOG_PATH);
         foreach (string file in files)
         {
@@ -465,11 +462,7 @@ class LoginMonitor
         }
         // Endlosschleife
         int counter = 0;
-        string lastStamp;
-        {
-            var zeitstempel_generiert = DateTime.Now;
-            lastStamp = zeitstempel_generiert.ToString("HH");
-        }
+        string lastStamp = DateTime.Now.ToString("HH");
         while (true)
         {
             Thread.Sleep(1000);
@@ -483,17 +476,14 @@ class LoginMonitor
                 Environment.Exit(-1);
             }
             // Einträge bei neuem Zeitabschnitt verwerfen
+            string zeitstempel = DateTime.Now.ToString("HH");
+            if (lastStamp != zeitstempel)
             {
-                var zeitstempel_jetzt = DateTime.Now;
-                var zeitstempel = zeitstempel_jetzt.ToString("HH");
-                if (lastStamp != zeitstempel)
-                {
-                    this.log.Info("# Neue Stunde: " + zeitstempel);
-                    // Clearing both maps drops the duplicate guard and the refresh list together,
-                    // so the next sighting of any client counts as new and is reported again.
-                    lock (syncRoot) { loginStamps.Clear(); clients.Clear(); }
-                    lastStamp = zeitstempel;
-                }
+                this.log.Info("# Neue Stunde: " + zeitstempel);
+                // Clearing both maps drops the duplicate guard and the refresh list together,
+                // so the next sighting of any client counts as new and is reported again.
+                lock (syncRoot) { loginStamps.Clear(); clients.Clear(); }
+                lastStamp = zeitstempel;
             }
             // Es sollten nicht mehr als 100000 Log-Anmeldungen geloggt werden
             if (this.loginStamps.Count > 100000)
@@ -532,50 +522,43 @@ class LoginMonitor
     private void OnEventLogEntry(EventLogEntry entry)
     {
         // Ereignis-ID == 4624 abfragen (EreignisID für "successful logon")
-        long instanceId = entry.InstanceId;
         // 4624 is the Security log event ID for a successful logon; every other entry is ignored.
-        long logonEventId = 4624;
-        if (instanceId != logonEventId)
+        if (entry.InstanceId != 4624)
         {
             return;
         }
-        // The do/while(false) only lets break leave early; break and return end the handler the
-        // same way.
-        do
+        // Ereignisinformationen in dictionary-Datenstruktur konvertieren
+        StringDictionary fields = this.ParseMessage(entry.Message);
+        // StringDictionary returns null for a missing key, so a message without these German
+        // field labels is skipped. Only messages whose labels match these names are handled.
+        string user = fields["Kontoname"];
+        string address = fields["Quellnetzwerkadresse"];
+
+        // Computer-Accounts ignorieren
+        if (user == null || user.EndsWith("$"))
         {
-            // Ereignisinformationen in dictionary-Datenstruktur konvertieren
-            StringDictionary fields = this.ParseMessage(entry.Message);
-            // StringDictionary returns null for a missing key, so a message without these German
-            // field labels is skipped. Only messages whose labels match these names are handled.
-            string user = fields["Kontoname"];
-            string address = fields["Quellnetzwerkadresse"];
+            return;
+        }
 
-            // Computer-Accounts ignorieren
-            if (user == null || user.EndsWith("$"))
+        if (!Lib.IsValidIPv4(address))
+        {
+            return;
+        }
+
+        log.InfoFormat("# Event: SecurityID {0} hat IPv4-Adresse {1}", user, address);
+
+        if (config.excludeAdmin)
+        {
+            // Lokalen Administrator-Account überspringen
+            if (user == "Administrator")
             {
-                break;
+                log.Info("# Event: IP-Adresse verwendet den lokalen Account \"Administrators\" - diese wird ignoriert.");
+                return;
             }
-
-            if (!Lib.IsValidIPv4(address))
-            {
-                break;
-            }
-
-            log.InfoFormat("# Event: SecurityID {0} hat IPv4-Adresse {1}", user, address);
-
-            if (config.excludeAdmin)
-            {
-                // Lokalen Administrator-Account überspringen
-                if (user == "Administrator")
-                {
-                    log.Info("# Event: IP-Adresse verwendet den lokalen Account \"Administrators\" - diese wird ignoriert.");
-                    return;
-                }
-            }
-            // IP und User an Hashtable übergeben
-            log.InfoFormat("# EventLog Event von SecurityID {0} von Client-IP {1}", user, address);
-            HandleLogin(address, user);
-        } while (false);
+        }
+        // IP und User an Hashtable übergeben
+        log.InfoFormat("# EventLog Event von SecurityID {0} von Client-IP {1}", user, address);
+        HandleLogin(address, user);
     }
 
     /// <summary>
