@@ -504,7 +504,7 @@ class LoginMonitor
     /// <summary>
     /// Startet das Programm
     /// </summary>
-    public void Start2()
+    public void Start()
     {
         Run();
     }
@@ -516,7 +516,7 @@ class LoginMonitor
     private static void Main(string[] args)
     {
         // Run never returns normally; the process ends only through Environment.Exit.
-        new LoginMonitor().Start2();
+        new LoginMonitor().Start();
     }
 
     private void OnEventLogEntry(EventLogEntry entry)
