@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 internal sealed class DeflateEncoder
 {
@@ -398,7 +399,7 @@ internal sealed class DeflateEncoder
     /// </summary>
     internal static int[] RunLengthEncode(int[] t, int off, int len)
     {
-        TokenList arr1 = new TokenList();
+        List<int> tokens = new List<int>();
 
         for (int i = 0; i < len;)
         {
@@ -415,29 +416,29 @@ internal sealed class DeflateEncoder
                 {
                     if (run >= 1)
                     {
-                        arr1.a(0);
+                        tokens.Add(0);
                     }
                     if (run >= 2)
                     {
-                        arr1.a(0);
+                        tokens.Add(0);
                     }
                 }
                 else if (run < 11)
                 {
-                    arr1.a(17);
-                    arr1.a(run - 3);
+                    tokens.Add(17);
+                    tokens.Add(run - 3);
                 }
                 else
                 {
-                    arr1.a(18);
-                    arr1.a(run - 11);
+                    tokens.Add(18);
+                    tokens.Add(run - 11);
                 }
                 i += run;
             }
             else
             {
                 int val = t[off + i++];
-                arr1.a(val);
+                tokens.Add(val);
                 int repeat = 0;
                 // Code 16 repeats the value just emitted 3 to 6 times. Shorter repeats are left to
                 // later passes, which emit them one at a time.
@@ -447,13 +448,13 @@ internal sealed class DeflateEncoder
                 }
                 if (repeat >= 3)
                 {
-                    arr1.a(16);
-                    arr1.a(repeat - 3);
+                    tokens.Add(16);
+                    tokens.Add(repeat - 3);
                     i += repeat;
                 }
             }
         }
-        return arr1.b();
+        return tokens.ToArray();
     }
 
     private sealed class LengthLimiter
