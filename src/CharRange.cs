@@ -1,8 +1,8 @@
 /// <summary>
-/// Code descriptor: DeflateEncoder keeps a symbol's code in Start and its bit length in End.
+/// Code descriptor: a symbol's Huffman code and its bit length.
 /// </summary>
 internal struct CharRange
 {
-    internal int Start;
-    internal int End;
+    internal int Code;
+    internal int Length;
 }

@@ -140,35 +140,34 @@ internal sealed class DeflateEncoder
             }
         }
 
-        // Start holds the code and End its bit length: symbols 0-143 use 8 bits, 144-255 use 9,
-        // 256-279 use 7, and 280-287 use 8.
+        // Symbols 0-143 use 8 bits, 144-255 use 9, 256-279 use 7, and 280-287 use 8.
         FixedLiteralNodes = new CharRange[288];
         for (int i = 0; i <= 143; i++)
         {
-            FixedLiteralNodes[i].Start = 48 + i;
-            FixedLiteralNodes[i].End = 8;
+            FixedLiteralNodes[i].Code = 48 + i;
+            FixedLiteralNodes[i].Length = 8;
         }
         for (int i = 144; i <= 255; ++i)
         {
-            FixedLiteralNodes[i].Start = 400 + i - 144;
-            FixedLiteralNodes[i].End = 9;
+            FixedLiteralNodes[i].Code = 400 + i - 144;
+            FixedLiteralNodes[i].Length = 9;
         }
         for (int i = 256; i <= 279; ++i)
         {
-            FixedLiteralNodes[i].Start = i - 256;
-            FixedLiteralNodes[i].End = 7;
+            FixedLiteralNodes[i].Code = i - 256;
+            FixedLiteralNodes[i].Length = 7;
         }
         for (int i = 280; i <= 287; ++i)
         {
-            FixedLiteralNodes[i].Start = 192 + i - 280;
-            FixedLiteralNodes[i].End = 8;
+            FixedLiteralNodes[i].Code = 192 + i - 280;
+            FixedLiteralNodes[i].Length = 8;
         }
 
         FixedDistanceNodes = new CharRange[32];
         for (int i = 0; i <= 31; i++)
         {
-            FixedDistanceNodes[i].Start = i;
-            FixedDistanceNodes[i].End = 5;
+            FixedDistanceNodes[i].Code = i;
+            FixedDistanceNodes[i].Length = 5;
         }
         FixedTrees = BuildTrees(FixedLiteralNodes, FixedDistanceNodes);
     }
@@ -192,12 +191,12 @@ internal sealed class DeflateEncoder
         int result = 0;
         for (int i = 0; i < v1.Length; ++i)
         {
-            result += v1[i] * FixedLiteralNodes[i].End;
+            result += v1[i] * FixedLiteralNodes[i].Length;
         }
 
         for (int i = 0; i < v2.Length; ++i)
         {
-            result += v2[i] * FixedDistanceNodes[i].End;
+            result += v2[i] * FixedDistanceNodes[i].Length;
         }
         return result;
     }
@@ -207,29 +206,29 @@ internal sealed class DeflateEncoder
         CharRange[] result = new CharRange[codeLengths.Length];
         for (int i = 0; i < codeLengths.Length; i++)
         {
-            result[i].End = codeLengths[i];
+            result[i].Length = codeLengths[i];
         }
-        AssignCodeLengths(result);
+        AssignCodes(result);
         return result;
     }
 
     // Assigns canonical Huffman codes from the bit lengths of the descriptors.
-    internal static void AssignCodeLengths(CharRange[] tr)
+    internal static void AssignCodes(CharRange[] tr)
     {
         // Needs at least one entry; an empty array throws here.
-        int maxBits = tr[0].End;
+        int maxBits = tr[0].Length;
         for (int i = 1; i < tr.Length; i++)
         {
-            if (maxBits < tr[i].End)
+            if (maxBits < tr[i].Length)
             {
-                maxBits = tr[i].End;
+                maxBits = tr[i].Length;
             }
         }
 
         int[] blCount = new int[maxBits + 1];
         for (int i = 0; i < tr.Length; ++i)
         {
-            blCount[tr[i].End]++;
+            blCount[tr[i].Length]++;
         }
 
         int[] nextCode = new int[maxBits + 1];
@@ -245,12 +244,12 @@ internal sealed class DeflateEncoder
 
         for (int n = 0; n < tr.Length; n++)
         {
-            int len = tr[n].End;
+            int len = tr[n].Length;
             if (len != 0)
             {
                 // Symbols of equal length get consecutive codes in symbol order, and length-zero
-                // entries keep their Start.
-                tr[n].Start = nextCode[len];
+                // entries keep their Code.
+                tr[n].Code = nextCode[len];
                 nextCode[len]++;
             }
         }
@@ -260,8 +259,8 @@ internal sealed class DeflateEncoder
     {
         return new TreePair()
         {
-            c = BuildTree(tr1),
-            d = BuildTree(tr2)
+            LiteralTree = BuildTree(tr1),
+            DistanceTree = BuildTree(tr2)
         };
     }
 
@@ -272,7 +271,7 @@ internal sealed class DeflateEncoder
         for (int i = 0; i < t.Length; i++)
         {
             // Symbols of length zero have no code and are left out of the tree.
-            if (t[i].End <= 0)
+            if (t[i].Length <= 0)
             {
                 continue;
             }
@@ -292,7 +291,7 @@ internal sealed class DeflateEncoder
         NodeSlot[] left = new NodeSlot[len];
         NodeSlot[] right = new NodeSlot[len];
         HuffmanTree result = new HuffmanTree();
-        result.e = false;
+        result.IsLeaf = false;
         int i = 0;
         int j = 0;
         for (int index2 = 0; index2 < len; ++index2)
@@ -300,12 +299,12 @@ internal sealed class DeflateEncoder
             NodeSlot node = arr[index2];
             // With prefix-free lengths, no other descriptor shares a path that already ends in a
             // leaf, so the node stops here.
-            if (node.Value.End == level && node.Value.Start == code)
+            if (node.Value.Length == level && node.Value.Code == code)
             {
-                result.e = true;
-                result.f = node.Symbol;
+                result.IsLeaf = true;
+                result.Symbol = node.Symbol;
             }
-            else if (((node.Value.Start >> (node.Value.End - level - 1)) & 1) != 0)
+            else if (((node.Value.Code >> (node.Value.Length - level - 1)) & 1) != 0)
             {
                 right[j++] = node;
             }
@@ -314,15 +313,15 @@ internal sealed class DeflateEncoder
                 left[i++] = node;
             }
         }
-        if (!result.e)
+        if (!result.IsLeaf)
         {
             if (i > 0)
             {
-                result.g = BuildSubtree(left, i, code << 1, level + 1);
+                result.Left = BuildSubtree(left, i, code << 1, level + 1);
             }
             if (j > 0)
             {
-                result.h = BuildSubtree(right, j, (code << 1) | 1, level + 1);
+                result.Right = BuildSubtree(right, j, (code << 1) | 1, level + 1);
             }
         }
         return result;

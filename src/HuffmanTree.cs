@@ -1,11 +1,11 @@
 /// <summary>
-/// Node of a decoding tree: a leaf (e) holds its symbol (f); an inner node has the children for
-/// bit 0 (g) and bit 1 (h).
+/// Node of a decoding tree: a leaf holds its symbol; an inner node has the children for bit 0
+/// (Left) and bit 1 (Right).
 /// </summary>
 internal sealed class HuffmanTree
 {
-    internal bool e;
-    internal int f;
-    internal HuffmanTree g;
-    internal HuffmanTree h;
+    internal bool IsLeaf;
+    internal int Symbol;
+    internal HuffmanTree Left;
+    internal HuffmanTree Right;
 }

@@ -1,8 +1,8 @@
 /// <summary>
-/// The literal/length tree (c) and the distance tree (d) of one block.
+/// The literal/length tree and the distance tree of one block.
 /// </summary>
 internal sealed class TreePair
 {
-    internal HuffmanTree c;
-    internal HuffmanTree d;
+    internal HuffmanTree LiteralTree;
+    internal HuffmanTree DistanceTree;
 }

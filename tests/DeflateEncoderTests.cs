@@ -7,11 +7,11 @@ public class DeflateEncoderTests
     {
         for (int bit = length - 1; bit >= 0; bit--)
         {
-            Assert.False(node.e);
-            node = ((code >> bit) & 1) != 0 ? node.h : node.g;
+            Assert.False(node.IsLeaf);
+            node = ((code >> bit) & 1) != 0 ? node.Right : node.Left;
         }
-        Assert.True(node.e);
-        return node.f;
+        Assert.True(node.IsLeaf);
+        return node.Symbol;
     }
 
     [Fact]
@@ -20,18 +20,18 @@ public class DeflateEncoderTests
         for (int symbol = 0; symbol < 288; symbol++)
         {
             CharRange node = DeflateEncoder.FixedLiteralNodes[symbol];
-            Assert.Equal(symbol, Decode(DeflateEncoder.FixedTrees.c, node.Start, node.End));
+            Assert.Equal(symbol, Decode(DeflateEncoder.FixedTrees.LiteralTree, node.Code, node.Length));
         }
-        Assert.Equal(0x30, DeflateEncoder.FixedLiteralNodes[0].Start);
-        Assert.Equal(9, DeflateEncoder.FixedLiteralNodes[200].End);
-        Assert.Equal(17, Decode(DeflateEncoder.FixedTrees.d, 17, 5));
+        Assert.Equal(0x30, DeflateEncoder.FixedLiteralNodes[0].Code);
+        Assert.Equal(9, DeflateEncoder.FixedLiteralNodes[200].Length);
+        Assert.Equal(17, Decode(DeflateEncoder.FixedTrees.DistanceTree, 17, 5));
     }
 
     [Fact]
     public void CodeLengthsGiveCanonicalCodesAndTree()
     {
         CharRange[] nodes = DeflateEncoder.CreateCodeNodes(new[] { 2, 1, 3, 3 });
-        Assert.Equal(new[] { 2, 0, 6, 7 }, nodes.Select(node => node.Start));
+        Assert.Equal(new[] { 2, 0, 6, 7 }, nodes.Select(node => node.Code));
         HuffmanTree tree = DeflateEncoder.BuildTree(nodes);
         Assert.Equal(0, Decode(tree, 2, 2));
         Assert.Equal(1, Decode(tree, 0, 1));
